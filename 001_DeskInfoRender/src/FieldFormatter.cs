@@ -49,10 +49,10 @@ public static class FieldFormatter
 
         switch (field.Kind)
         {
-            case FieldKind.ComputerName:
+            case FieldKind.Hostname:
                 return [Plain(m!.HostName)];
 
-            case FieldKind.IpAddresses:
+            case FieldKind.IpAddress:
                 // With IPv6 hidden, an adapter with no IPv4 still shows its IPv6 addresses rather
                 // than disappearing.
                 return PerAdapter(m!, a => preset.ShowIPv6 ? [.. a.IPv4, .. a.IPv6] : a.IPv4.Count > 0 ? a.IPv4 : a.IPv6);
@@ -65,13 +65,13 @@ public static class FieldFormatter
                 // case-insensitively.
                 return Distinct(m!.Adapters.SelectMany(a => a.Dns));
 
-            case FieldKind.DefaultGateway:
+            case FieldKind.Gateway:
                 return Distinct(m!.Adapters.SelectMany(a => a.Gateways));
 
-            case FieldKind.DiskFree:
+            case FieldKind.Storage:
                 return m!.Volumes.Select(v => Volume(v, field)).ToList();
 
-            case FieldKind.CpuLoad:
+            case FieldKind.Cpu:
                 return [new ValueLine(m!.CpuPercent.ToString("0", Inv) + " %", Level(field, m.CpuPercent))];
 
             case FieldKind.Ram:
@@ -85,10 +85,10 @@ public static class FieldFormatter
             case FieldKind.Uptime:
                 return [Plain(Duration(TimeSpan.FromSeconds(m!.UptimeSeconds)))];
 
-            case FieldKind.LastStartup:
+            case FieldKind.LastBoot:
                 return [Plain(m!.LastBootUtc.ToLocalTime().ToString("yyyy-MM-dd HH:mm", Inv))];
 
-            case FieldKind.SystemVersion:
+            case FieldKind.OsVersion:
             {
                 string version = m!.OsName;
                 if (m.OsDisplayVersion.Length > 0)
@@ -116,7 +116,7 @@ public static class FieldFormatter
             case FieldKind.SessionId:
                 return [Plain(session.SessionId.ToString(Inv))];
 
-            case FieldKind.Text:
+            case FieldKind.CustomText:
                 return [Plain(Environment.ExpandEnvironmentVariables(field.Text ?? string.Empty))];
 
             default:
@@ -150,7 +150,7 @@ public static class FieldFormatter
     /// <summary>One volume line, coloured by its free percentage against that field's thresholds.</summary>
     private static ValueLine Volume(VolumeInfo v, FieldSettings field)
     {
-        // Free percentage, so disk fields are expected to use FallingIsBad thresholds; a zero-size
+        // Free percentage, so disk fields are expected to use LowerIsWorse thresholds; a zero-size
         // volume reads 0 %.
         double percent = v.TotalBytes > 0 ? 100.0 * v.FreeBytes / v.TotalBytes : 0;
         // Strips the trailing backslash of a root such as "C:\" to show "C:".
@@ -166,11 +166,11 @@ public static class FieldFormatter
         double warning = FieldCatalog.WarningOf(field);
         double critical = FieldCatalog.CriticalOf(field);
 
-        // Both comparisons are inclusive: with RisingIsBad, warning 80 and critical 90, a value of
+        // Both comparisons are inclusive: with HigherIsWorse, warning 80 and critical 90, a value of
         // exactly 90 is Critical and 80 is Warning. Kinds with no threshold stay Normal.
         switch (definition.Threshold)
         {
-            case ThresholdKind.RisingIsBad:
+            case ThresholdKind.HigherIsWorse:
                 if (value >= critical)
                 {
                     return ValueLevel.Critical;
@@ -184,7 +184,7 @@ public static class FieldFormatter
                 // Critical is tested before warning so a value past both reports the worse level.
                 break;
 
-            case ThresholdKind.FallingIsBad:
+            case ThresholdKind.LowerIsWorse:
                 if (value <= critical)
                 {
                     return ValueLevel.Critical;

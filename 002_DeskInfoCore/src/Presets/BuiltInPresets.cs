@@ -25,9 +25,9 @@ public static class BuiltInPresets
                 FieldCatalog.Create(FieldKind.Hostname, "HOSTNAME:"),
                 FieldCatalog.Create(FieldKind.IpAddress, "IP Address:"),
                 FieldCatalog.Create(FieldKind.Dns, "DNS:"),
-                FieldCatalog.Create(FieldKind.StorageRoot, "Storage:"),
-                FieldCatalog.Create(FieldKind.CpuLoad, "CPU:"),
-                FieldCatalog.Create(FieldKind.MemoryUsed, "RAM:"),
+                FieldCatalog.Create(FieldKind.Storage, "Storage:"),
+                FieldCatalog.Create(FieldKind.Cpu, "CPU:"),
+                FieldCatalog.Create(FieldKind.Ram, "RAM:"),
             ],
         };
 }

@@ -12,8 +12,13 @@ public static partial class PresetValidator
 	public const int MaxLogoBytes = 1048576;
 
 	/// <summary>Lower case letters, digits and '-'.</summary>
+#if NET7_0_OR_GREATER
 	[GeneratedRegex(@"^[a-z0-9][a-z0-9-]{0,62}$")]
 	private static partial Regex IdPattern();
+#else
+	private static readonly Regex IdRegex = new(@"^[a-z0-9][a-z0-9-]{0,62}$");
+	private static Regex IdPattern() => IdRegex;
+#endif
 
 	/// <summary>
 	/// Id must start with a letter or digit and be at most 63 characters.
