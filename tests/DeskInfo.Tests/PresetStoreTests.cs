@@ -1,27 +1,19 @@
 using DeskInfo.Contracts.Presets;
 using DeskInfo.Core.Config;
 using DeskInfo.Core.Presets;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace DeskInfo.Tests;
 
 public sealed class PresetStoreTests : IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "deskinfo-test-" + Guid.NewGuid().ToString("N"));
+    private readonly DataRoot _data = new();
     private readonly AppPaths _paths;
 
-    public PresetStoreTests()
-    {
-        var builtIn = Path.Combine(_root, "builtin");
-        Directory.CreateDirectory(builtIn);
-        File.WriteAllText(Path.Combine(builtIn, "syvaza.deskinfo.json"), PresetJson.Serialize(BuiltInPresets.Fallback()));
-        _paths = new AppPaths(Path.Combine(_root, "data"), builtIn);
-        _paths.EnsureCreated(false);
-    }
+    public PresetStoreTests() => _paths = _data.Paths;
 
-    public void Dispose() => Directory.Delete(_root, true);
+    public void Dispose() => _data.Dispose();
 
-    private PresetStore NewStore() => new(_paths, NullLogger<PresetStore>.Instance);
+    private PresetStore NewStore() => _data.NewStore();
 
     [Fact]
     public void SaveImportActivateAndDelete()
