@@ -26,8 +26,14 @@ void stub_set_last_error(DWORD code) { errno = (int)code; }
 
 size_t stub_utf16(WCHAR *out, size_t capacity, const char *in)
 {
+    const unsigned char *p = (const unsigned char *)in;
     size_t n = 0;
-    while (*in && n + 1 < capacity) out[n++] = (unsigned char)*in++;
+    while (*p && n + 1 < capacity) {
+        unsigned c = *p++;
+        if (c >= 0xE0 && p[0] && p[1]) { c = ((c & 0x0F) << 12) | ((p[0] & 0x3F) << 6) | (p[1] & 0x3F); p += 2; }
+        else if (c >= 0xC0 && p[0]) { c = ((c & 0x1F) << 6) | (p[0] & 0x3F); p += 1; }
+        out[n++] = (WCHAR)c;
+    }
     out[n] = 0;
     return n;
 }
@@ -35,7 +41,12 @@ size_t stub_utf16(WCHAR *out, size_t capacity, const char *in)
 void stub_utf8(char *out, size_t capacity, const WCHAR *in)
 {
     size_t n = 0;
-    while (in && in[n] && n + 1 < capacity) { out[n] = (char)(in[n] < 128 ? in[n] : '?'); n++; }
+    for (; in && *in && n + 4 < capacity; in++) {
+        unsigned c = *in;
+        if (c < 0x80) out[n++] = (char)c;
+        else if (c < 0x800) { out[n++] = (char)(0xC0 | (c >> 6)); out[n++] = (char)(0x80 | (c & 0x3F)); }
+        else { out[n++] = (char)(0xE0 | (c >> 12)); out[n++] = (char)(0x80 | ((c >> 6) & 0x3F)); out[n++] = (char)(0x80 | (c & 0x3F)); }
+    }
     out[n] = 0;
 }
 

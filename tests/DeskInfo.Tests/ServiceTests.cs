@@ -96,11 +96,16 @@ public sealed class CommandLineTests : IDisposable
 {
     private readonly DataRoot _data = new();
 
-    public CommandLineTests() => Environment.SetEnvironmentVariable("DESKINFO_DATAROOT", _data.Paths.Root);
+    public CommandLineTests()
+    {
+        Environment.SetEnvironmentVariable("DESKINFO_DATAROOT", _data.Paths.Root);
+        Environment.SetEnvironmentVariable("DESKINFO_SCM_DIR", Directory.CreateDirectory(Path.Combine(_data.Root, "scm")).FullName);
+    }
 
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("DESKINFO_DATAROOT", null);
+        Environment.SetEnvironmentVariable("DESKINFO_SCM_DIR", null);
         _data.Dispose();
     }
 
@@ -133,5 +138,53 @@ public sealed class CommandLineTests : IDisposable
         Assert.Equal(1, Run("--activate", "nope").Exit);
         Assert.Equal(3, Run("--import").Exit);
         Assert.Equal(3, Run("--bogus").Exit);
+    }
+
+    [Fact]
+    public void ServiceIsInstalledStartedStoppedAndRemoved()
+    {
+        string Line(params string[] args)
+        {
+            var (exit, output) = Run(args);
+            Assert.Equal(0, exit);
+            return output;
+        }
+
+        Assert.Contains("Service created: ", Line("--install"));
+        Assert.Contains("Service updated: ", Line("--install"));
+        Assert.Contains("Service stopped.", Line("--stop"));
+        Assert.Contains("Service started.", Line("--start"));
+        Assert.Contains("Service started.", Line("--start"));
+        var removed = Line("--uninstall");
+        Assert.Contains("Service stopped.", removed);
+        Assert.Contains("Service removed.", removed);
+        Assert.Contains("Service was not installed.", Line("--uninstall"));
+        Assert.Contains("Service is not installed.", Line("--stop"));
+        Assert.Equal(1, Run("--start").Exit);
+        var log = File.ReadAllText(Path.Combine(_data.Paths.LogsDir, $"setup-{DateTime.Now:yyyyMMdd}.log"));
+        Assert.Contains("Service removed.", log);
+    }
+
+    [Fact]
+    public void AdminCheckRefusesAnotherUser()
+    {
+        var runuser = "/usr/sbin/runuser";
+        if (Environment.UserName != "root" || !File.Exists(runuser))
+        {
+            return; // Needs root to run the setup as an unprivileged user.
+        }
+
+        var exe = Path.Combine(AppContext.BaseDirectory, "DeskInfoService.exe");
+        using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(runuser, $"-u nobody -- mono \"{exe}\" --install")
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+        })!;
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+
+        Assert.Equal(2, process.ExitCode);
+        Assert.Contains("Admin rights are required.", output);
+        Assert.False(File.Exists(Path.Combine(_data.Root, "scm", "services.table")));
     }
 }
