@@ -423,7 +423,7 @@ public sealed class UpdateClient
     /// renaming or adding a field makes every signature fail. Kid and sig are not part of the
     /// signed body.
     /// </summary>
-    private static byte[] BuildUnsignedManifestJsonBytes(Manifest m)
+    internal static byte[] BuildUnsignedManifestJsonBytes(Manifest m)
     {
         // ORDER MATTERS. This must exactly match the Cloudflare signed body construction.
         using var ms = new MemoryStream();
