@@ -114,7 +114,7 @@ internal sealed class PipeServer
             object result = command switch
             {
                 PipeCommands.Ping => "pong",
-                PipeCommands.Snapshot => new SnapshotReply(Latest ?? throw new PresetStoreException("No machine data yet."), _store.Revision),
+                PipeCommands.Snapshot => new SnapshotReply(Latest ?? throw new InvalidOperationException("No machine data yet."), _store.Revision),
                 PipeCommands.ActivePreset => _store.GetActive(),
                 PipeCommands.ListPresets => _store.List(),
                 PipeCommands.GetPreset => _store.Get(id),
@@ -127,9 +127,9 @@ internal sealed class PipeServer
             };
             return JsonSerializer.Serialize(new { result }, PresetJson.Options);
         }
-        catch (Exception ex) when (ex is PresetStoreException or JsonException or IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is PresetStoreException or InvalidOperationException or JsonException or IOException or UnauthorizedAccessException)
         {
-            if (ex is not PresetStoreException)
+            if (ex is not (PresetStoreException or InvalidOperationException))
             {
                 _log.LogWarning("Pipe command {Command} failed: {Message}", command, ex.Message);
             }
