@@ -50,8 +50,8 @@ internal sealed class MainForm : Form
                 await _client.ActivatePresetAsync(_selected);
                 return $"'{_selected}' is the active preset.";
             }),
-            Button("Import", () => Picked("DeskInfo preset (*.deskinfo.json)|*.deskinfo.json", ImportAsync)),
-            Button("Logo", () => Picked("Pictures|*.png;*.jpg;*.jpeg;*.bmp;*.gif|All files|*.*", LogoAsync)),
+            Button("Import", () => PickedAsync("DeskInfo preset (*.deskinfo.json)|*.deskinfo.json", ImportAsync)),
+            Button("Logo", () => PickedAsync("Pictures|*.png;*.jpg;*.jpeg;*.bmp;*.gif|All files|*.*", LogoAsync)),
             Button("Reset", async () =>
             {
                 await _client.ResetPresetAsync(_selected);
@@ -118,7 +118,7 @@ internal sealed class MainForm : Form
         return button;
     }
 
-    private async Task<string> Picked(string filter, Func<string, Task<string>> action)
+    private async Task<string> PickedAsync(string filter, Func<string, Task<string>> action)
     {
         using var dialog = new OpenFileDialog { Filter = filter };
         return dialog.ShowDialog(this) == DialogResult.OK ? await action(dialog.FileName) : string.Empty;
