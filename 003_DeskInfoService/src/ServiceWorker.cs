@@ -37,7 +37,6 @@ internal sealed class ServiceWorker : BackgroundService
 
         while (!stoppingToken.IsCancellationRequested)
         {
-            _pipe.Latest = _sampler.Sample();
             _store.Refresh();
             _agents.EnsureAgents();
             try
@@ -48,6 +47,7 @@ internal sealed class ServiceWorker : BackgroundService
             {
                 break;
             }
+            _pipe.Latest = _sampler.Sample();
         }
 
         await serving.ConfigureAwait(false);
