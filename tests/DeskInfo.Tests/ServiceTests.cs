@@ -174,7 +174,14 @@ public sealed class CommandLineTests : IDisposable
             return; // Needs root to run the setup as an unprivileged user.
         }
 
-        var exe = Path.Combine(AppContext.BaseDirectory, "DeskInfoService.exe");
+        // That user may not enter the checkout's folders: the service runs from a copy in the data root.
+        var bin = Directory.CreateDirectory(Path.Combine(_data.Root, "bin")).FullName;
+        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory))
+        {
+            File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
+        }
+
+        var exe = Path.Combine(bin, "DeskInfoService.exe");
         using var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(runuser, $"-u nobody -- mono \"{exe}\" --install")
         {
             UseShellExecute = false,
