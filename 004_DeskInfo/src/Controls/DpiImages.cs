@@ -227,7 +227,8 @@ internal static class DpiImages
     private static Image? Source(object owner, Image? current)
     {
         // An image not made here is new from the owner and replaces the stored original; otherwise
-        // the original is rescaled, so repeated DPI changes never resample a resampled image.
+        // the original is rescaled, so repeated DPI changes never resample a resampled image. An
+        // image the owner has cleared stays cleared.
         if (current != null && !Made.TryGetValue(current, out _))
         {
             // Remember the owner's own image as the source for later rescaling.
@@ -235,7 +236,7 @@ internal static class DpiImages
             return current;
         }
 
-        return Originals.TryGetValue(owner, out var original) ? original : null;
+        return current != null && Originals.TryGetValue(owner, out var original) ? original : null;
     }
 
     private static Image Scaled(Image source, int px)
