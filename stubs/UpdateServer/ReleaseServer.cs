@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Net;
 using System.Security.Cryptography;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using DeskInfo.Updater;
 using NSec.Cryptography;
@@ -11,12 +12,14 @@ namespace DeskInfo.UpdateServer;
 /// Stand-in for the update server that UpdateClient talks to: serves, from a releases folder
 /// (<c>PRODUCT/CHANNEL/VERSION/</c> holding one artifact file and an optional notes.txt), the
 /// newest release's manifest signed with Ed25519, the signing keys, and the artifacts. The key
-/// pair lives in <c>signing.key</c> (raw private key) in that folder and is made on first start;
-/// a <c>signing.revoked</c> file beside it marks the key revoked.
+/// pair lives in <c>signing.key</c> (raw private key) in that folder and is made on first start, its
+/// public key in <c>signing.pub</c> (base64); a <c>signing.revoked</c> file beside it marks the key
+/// revoked.
 /// </summary>
 public sealed class ReleaseServer : IDisposable
 {
     private static readonly SignatureAlgorithm Ed25519 = SignatureAlgorithm.Ed25519;
+    private static readonly JsonSerializerOptions Json = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     private readonly string _releases;
     private readonly Key _key;
@@ -34,6 +37,8 @@ public sealed class ReleaseServer : IDisposable
             File.WriteAllBytes(keyFile, made.Export(KeyBlobFormat.RawPrivateKey));
         }
         _key = Key.Import(Ed25519, File.ReadAllBytes(keyFile), KeyBlobFormat.RawPrivateKey);
+        // The public key, base64, for clients to trust.
+        File.WriteAllText(Path.Combine(_releases, "signing.pub"), Convert.ToBase64String(PublicKey));
         _kid = Convert.ToHexStringLower(SHA256.HashData(PublicKey))[..16];
         _listener.Prefixes.Add(BaseUri.ToString());
         _listener.Start();
@@ -42,7 +47,7 @@ public sealed class ReleaseServer : IDisposable
 
     public Uri BaseUri { get; }
 
-    private byte[] PublicKey => _key.PublicKey.Export(KeyBlobFormat.RawPublicKey);
+    public byte[] PublicKey => _key.PublicKey.Export(KeyBlobFormat.RawPublicKey);
 
     private async Task ServeAsync()
     {
@@ -74,7 +79,7 @@ public sealed class ReleaseServer : IDisposable
         if (path == "/api/v1/manifest")
         {
             var manifest = Newest(request.QueryString["product"] ?? "", request.QueryString["channel"] ?? "");
-            return manifest is null ? notFound : (200, JsonSerializer.SerializeToUtf8Bytes(manifest), "application/json");
+            return manifest is null ? notFound : (200, JsonSerializer.SerializeToUtf8Bytes(manifest, Json), "application/json");
         }
         if (path == "/api/v1/keys")
         {
@@ -124,26 +129,20 @@ public sealed class ReleaseServer : IDisposable
 
         var bytes = File.ReadAllBytes(release.Artifact);
         var notesFile = Path.Combine(release.Dir, "notes.txt");
-        var manifest = new UpdateClient.Manifest(
-            ProductId: product,
-            Channel: channel,
-            Version: Path.GetFileName(release.Dir),
-            ArtifactUrl: new Uri(BaseUri, "artifacts/" + string.Join('/', Path.GetRelativePath(_releases, release.Artifact)
-                .Split(Path.DirectorySeparatorChar).Select(Uri.EscapeDataString))).ToString(),
-            Sha256: Convert.ToHexStringLower(SHA256.HashData(bytes)),
-            SizeBytes: bytes.Length,
-            PublishedAt: File.GetLastWriteTimeUtc(release.Artifact).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
-            Notes: File.Exists(notesFile) ? File.ReadAllText(notesFile).Trim() : "",
-            Kid: _kid,
-            Sig: null);
-        var sig = Ed25519.Sign(_key, UpdateClient.BuildUnsignedManifestJsonBytes(manifest));
-        return new Dictionary<string, object>
+        var manifest = new Dictionary<string, object>
         {
-            ["product_id"] = manifest.ProductId, ["channel"] = manifest.Channel, ["version"] = manifest.Version,
-            ["artifact_url"] = manifest.ArtifactUrl, ["sha256"] = manifest.Sha256, ["size_bytes"] = manifest.SizeBytes,
-            ["published_at"] = manifest.PublishedAt, ["notes"] = manifest.Notes, ["kid"] = _kid,
-            ["sig"] = Convert.ToBase64String(sig),
+            ["product_id"] = product, ["channel"] = channel, ["version"] = Path.GetFileName(release.Dir),
+            ["artifact_url"] = new Uri(BaseUri, "artifacts/" + string.Join('/', Path.GetRelativePath(_releases, release.Artifact)
+                .Split(Path.DirectorySeparatorChar).Select(Uri.EscapeDataString))).ToString(),
+            ["sha256"] = Convert.ToHexStringLower(SHA256.HashData(bytes)), ["size_bytes"] = bytes.Length,
+            ["published_at"] = File.GetLastWriteTimeUtc(release.Artifact).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
+            ["notes"] = File.Exists(notesFile) ? File.ReadAllText(notesFile).Trim() : "",
         };
+        // The signed body is these eight fields as compact JSON in this order, escaped only where JSON must be.
+        var sig = Ed25519.Sign(_key, JsonSerializer.SerializeToUtf8Bytes(manifest, Json));
+        manifest["kid"] = _kid;
+        manifest["sig"] = Convert.ToBase64String(sig);
+        return manifest;
     }
 
     public void Dispose()

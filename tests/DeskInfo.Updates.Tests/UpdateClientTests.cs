@@ -20,6 +20,7 @@ public sealed class UpdateClientTests : IDisposable
         Release("0.2.0", "old installer");
         Release("0.3.0-rc.1", "candidate");
         Release("0.3.0", "the 0.3.0 installer");
+        File.WriteAllText(Path.Combine(_releases, "deskinfo", "stable", "0.3.0", "notes.txt"), "Schneller & genauer: +20 % für die Übersicht");
         _server = new ReleaseServer(_releases, FreePort());
     }
 
@@ -44,8 +45,8 @@ public sealed class UpdateClientTests : IDisposable
         return port;
     }
 
-    private UpdateClient Client(Func<string, string>? manifest = null) =>
-        new(new HttpClient(new Rewrite(manifest ?? (m => m))), _server.BaseUri);
+    private UpdateClient Client(Func<string, string>? manifest = null, byte[]? trustedKey = null) =>
+        new(new HttpClient(new Rewrite(manifest ?? (m => m))), _server.BaseUri, [trustedKey ?? _server.PublicKey]);
 
     [Fact]
     public async Task NewerSignedReleaseIsOfferedAndDownloaded()
@@ -54,6 +55,7 @@ public sealed class UpdateClientTests : IDisposable
 
         Assert.True(check.UpdateAvailable);
         Assert.Equal("0.3.0", check.RemoteManifest.Version);
+        Assert.Equal("Schneller & genauer: +20 % für die Übersicht", check.RemoteManifest.Notes);
         var download = await Client().DownloadUpdateAsync(check.RemoteManifest, _staging);
         Assert.Equal(_artifact, File.ReadAllBytes(download.FilePath));
         Assert.False((await Client().CheckForUpdateAsync("deskinfo", "stable", "v0.3.0+build.7")).UpdateAvailable);
@@ -69,8 +71,11 @@ public sealed class UpdateClientTests : IDisposable
     }
 
     [Fact]
-    public async Task RevokedOrUnknownKeyIsRefused()
+    public async Task RevokedUnknownOrUntrustedKeyIsRefused()
     {
+        var untrusted = Client(trustedKey: new byte[32]);
+        Assert.Contains("not a trusted", (await Assert.ThrowsAsync<SignatureException>(() => untrusted.CheckForUpdateAsync("deskinfo", "stable", "0.2.0"))).Message);
+
         var unknown = Client(m => System.Text.RegularExpressions.Regex.Replace(m, "\"kid\":\"[0-9a-f]+\"", "\"kid\":\"0000\""));
         Assert.Contains("not found", (await Assert.ThrowsAsync<UpdaterProtocolException>(() => unknown.CheckForUpdateAsync("deskinfo", "stable", "0.2.0"))).Message);
 
@@ -93,6 +98,7 @@ public sealed class UpdateClientTests : IDisposable
     [Theory]
     [InlineData("1.2.3-beta", "1.2.3", -1)]
     [InlineData("1.2.3-alpha", "1.2.3-beta", -1)]
+    [InlineData("1.2.3-rc.2", "1.2.3-rc.10", -1)]
     [InlineData("v1.2.3", "1.2.3+build-5", 0)]
     [InlineData("1.10.0", "1.9.9", 1)]
     [InlineData("1.2", "1.2.0", 0)]

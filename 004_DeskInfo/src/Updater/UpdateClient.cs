@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -14,23 +15,27 @@ using NSec.Cryptography;
 namespace DeskInfo.Updater;
 
 /// <summary>
-/// Fetches a product's release manifest, verifies its Ed25519 signature against keys from the same
-/// server, compares versions and stages the artifact. The key cache is shared across calls and
+/// Fetches a product's release manifest, verifies its Ed25519 signature against the trusted keys the
+/// client was built with (looked up by kid on the same server), compares versions and stages the
+/// artifact. The key cache is shared across calls and
 /// guarded by _cacheLock.
 /// </summary>
 public sealed class UpdateClient
 {
     private readonly HttpClient _http;
     private readonly Uri _baseUri;
+    // Raw 32-byte Ed25519 public keys that may sign manifests; a key the server names must be one.
+    private readonly List<byte[]> _trustedKeys;
 
     // Cache of fetched public keys by kid (32-byte raw Ed25519 public key).
     private readonly Dictionary<string, CachedKey> _keyCache = new(StringComparer.Ordinal);
     private readonly object _cacheLock = new();
 
-    public UpdateClient(HttpClient http, Uri baseUri)
+    public UpdateClient(HttpClient http, Uri baseUri, IEnumerable<byte[]> trustedKeys)
     {
         _http = http ?? throw new ArgumentNullException(nameof(http));
         _baseUri = baseUri ?? throw new ArgumentNullException(nameof(baseUri));
+        _trustedKeys = new List<byte[]>(trustedKeys ?? throw new ArgumentNullException(nameof(trustedKeys)));
         if (!_baseUri.IsAbsoluteUri)
             throw new ArgumentException("baseUri must be absolute", nameof(baseUri));
     }
@@ -272,6 +277,10 @@ public sealed class UpdateClient
         // Fetch/retrieve cached public key
         var pub32 = await GetPublicKey32Async(kid, isActive, isRevoked, options, ct).ConfigureAwait(false);
 
+        // The server cannot vouch for its own key: only a key this client trusts may sign.
+        if (!_trustedKeys.Exists(k => CryptographicOperations.FixedTimeEquals(k, pub32)))
+            throw new SignatureException($"kid '{kid}' is not a trusted signing key.");
+
         // Build the unsigned body bytes: must match Cloudflare exactly:
         // { product_id, channel, version, artifact_url, sha256, size_bytes, published_at, notes }
         var unsigned = BuildUnsignedManifestJsonBytes(manifest);
@@ -423,11 +432,12 @@ public sealed class UpdateClient
     /// renaming or adding a field makes every signature fail. Kid and sig are not part of the
     /// signed body.
     /// </summary>
-    internal static byte[] BuildUnsignedManifestJsonBytes(Manifest m)
+    private static byte[] BuildUnsignedManifestJsonBytes(Manifest m)
     {
-        // ORDER MATTERS. This must exactly match the Cloudflare signed body construction.
+        // ORDER MATTERS. This must exactly match the Cloudflare signed body construction, which
+        // escapes only what JSON requires, so '&', '+' and non-ASCII text stay as they are.
         using var ms = new MemoryStream();
-        using (var w = new Utf8JsonWriter(ms, new JsonWriterOptions { Indented = false, SkipValidation = false }))
+        using (var w = new Utf8JsonWriter(ms, new JsonWriterOptions { Indented = false, SkipValidation = false, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }))
         {
             w.WriteStartObject();
             w.WriteString("product_id", m.ProductId);
@@ -476,8 +486,19 @@ public sealed class UpdateClient
         if (ap && !bp) return -1;
         if (!ap && bp) return 1;
 
-        // If both are prerelease or both release, compare prerelease identifiers.
-        return string.CompareOrdinal(va.PreRelease ?? "", vb.PreRelease ?? "");
+        // If both are prerelease or both release, compare the dot-separated prerelease identifiers
+        // in turn: numeric ones as numbers and below alphanumeric ones, the rest ordinally, so
+        // rc.2 < rc.10. When all shared identifiers are equal, the longer list ranks higher.
+        var ia = (va.PreRelease ?? "").Split('.');
+        var ib = (vb.PreRelease ?? "").Split('.');
+        for (var i = 0; i < Math.Min(ia.Length, ib.Length); i++)
+        {
+            bool na = long.TryParse(ia[i], NumberStyles.None, CultureInfo.InvariantCulture, out var xa);
+            bool nb = long.TryParse(ib[i], NumberStyles.None, CultureInfo.InvariantCulture, out var xb);
+            cmp = na && nb ? xa.CompareTo(xb) : na ? -1 : nb ? 1 : string.CompareOrdinal(ia[i], ib[i]);
+            if (cmp != 0) return cmp;
+        }
+        return ia.Length.CompareTo(ib.Length);
     }
 
     private static SemVer ParseSemVer(string s)
