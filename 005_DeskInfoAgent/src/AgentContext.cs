@@ -88,12 +88,13 @@ internal sealed class AgentContext : ApplicationContext
          if (_preset is null || reply.ConfigRevision != _revision)
          {
             var preset = await _client.GetActivePresetAsync();
+            // The new logo is decoded before anything is stored; if decoding throws, the old
+            // preset, revision and logo stay and the next tick tries again.
+            var logo = LogoImage.Decode(preset.Logo.ImagePng);
             _preset = preset;
             _revision = reply.ConfigRevision;
-            // The old logo is disposed before the new one is decoded; if decoding throws, _logo
-            // still points to the disposed bitmap.
             _logo?.Dispose();
-            _logo = LogoImage.Decode(_preset.Logo.ImagePng);
+            _logo = logo;
             _drawn = string.Empty;
             AgentLog.Write($"Preset '{_preset.Id}' loaded (revision {_revision}).");
          }
