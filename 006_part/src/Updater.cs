@@ -161,7 +161,7 @@ internal static class Program
     {
         try
         {
-            var proc = Process.GetProcessById(pid);
+            using var proc = Process.GetProcessById(pid);
             if (proc.HasExited)
             {
                 return true;
@@ -312,13 +312,16 @@ internal static class Program
             {
                 // The name match is case-sensitive and uses the first occurrence, while Has
                 // ignores case. The next token is taken as is, even if it is another option.
-                var i = Array.IndexOf(args, name);
+                var i = Enumerable.Range(0, args.Length).FirstOrDefault(j => args[j] == name && !AppArgsValue(j), -1);
                 if (i < 0) { return null; }
                 // A trailing option with no value is an error and does not count as absent.
                 return i + 1 < args.Length ? args[i + 1] : throw new BadArgsException($"Missing value for {name}");
             }
 
-            bool Has(string name) => args.Contains(name, StringComparer.OrdinalIgnoreCase);
+            bool Has(string name) => Enumerable.Range(0, args.Length).Any(j => string.Equals(args[j], name, StringComparison.OrdinalIgnoreCase) && !AppArgsValue(j));
+
+            // The token after --app-args belongs to the app, even when it looks like an option.
+            bool AppArgsValue(int i) => i > 0 && args[i - 1] == "--app-args";
         }
 
         public sealed class BadArgsException : Exception
