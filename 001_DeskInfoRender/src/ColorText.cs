@@ -11,7 +11,7 @@ public static class ColorText
     public static Color Parse(string value, Color fallback)
     {
         if ((value is not { Length: 7 or 9 } || value[0] != '#')
-            || !uint.TryParse(value.AsSpan(1), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint argb))
+            || !uint.TryParse(value.AsSpan(1), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out uint argb))
         {
             return fallback;
         }

@@ -56,8 +56,15 @@ public static class PresetJson
 		preset.Font ??= new PresetFont();
 		preset.Font.Family ??= "Segoe UI";
 		preset.Colors ??= new PresetColors();
+		var colors = new PresetColors();
+		preset.Colors.Text ??= colors.Text;
+		preset.Colors.Label ??= colors.Label;
+		preset.Colors.Warning ??= colors.Warning;
+		preset.Colors.Critical ??= colors.Critical;
+		preset.Colors.Shadow ??= colors.Shadow;
 		preset.Layout ??= new PresetLayout();
 		preset.Background ??= new PresetBackground();
+		preset.Background.Color ??= new PresetBackground().Color;
 		preset.Logo ??= new LogoSettings();
 		preset.Fields ??= [];
 		// A null array entry such as [null] would otherwise reach the validator and renderer.

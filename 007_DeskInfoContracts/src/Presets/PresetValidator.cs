@@ -138,7 +138,7 @@ public static partial class PresetValidator
 
 	/// <summary>'#' followed by 6 or 8 hex digits.</summary>
 	public static bool IsColor(string? value) =>
-		value is { Length: 7 or 9 } && value[0] == '#' && uint.TryParse(value.AsSpan(1), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out _);
+		value is { Length: 7 or 9 } && value[0] == '#' && uint.TryParse(value.AsSpan(1), System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out _);
 
 	private static void CheckColor(List<string> errors, string what, string value)
 	{
