@@ -180,9 +180,9 @@ public sealed class AgentLauncher  {
     // Entries older than the hold-back period can no longer affect any decision, so the list stays
     // small.
     list.RemoveAll(t => now - t > HoldBack);
-    // Both conditions are needed. A burst of starts holds the session back, and the hold ends 5
-    // minutes after the last start even if the count is still high.
-    return list.Count(t => now - t <= StartWindow) >= MaxStartsInWindow
+    // Both conditions are needed. A burst of starts (counted back from the last start) holds the
+    // session back, and the hold ends 5 minutes after the last start.
+    return list.Count(t => list.Max() - t <= StartWindow) >= MaxStartsInWindow
         && now - list.Max() < HoldBack;
   }
 
