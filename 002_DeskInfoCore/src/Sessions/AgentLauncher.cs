@@ -177,9 +177,9 @@ public sealed class AgentLauncher  {
       return false;
     }
     var now = DateTime.UtcNow;
-    // Entries older than the hold-back period can no longer affect any decision, so the list stays
-    // small.
-    list.RemoveAll(t => now - t > HoldBack);
+    // Entries older than the hold-back period plus the start window can no longer affect any
+    // decision, so the list stays small.
+    list.RemoveAll(t => now - t > HoldBack + StartWindow);
     // Both conditions are needed. A burst of starts (counted back from the last start) holds the
     // session back, and the hold ends 5 minutes after the last start.
     return list.Count(t => list.Max() - t <= StartWindow) >= MaxStartsInWindow
