@@ -182,8 +182,9 @@ public sealed class AgentLauncher  {
     list.RemoveAll(t => now - t > HoldBack + StartWindow);
     // Both conditions are needed. A burst of starts (counted back from the last start) holds the
     // session back, and the hold ends 5 minutes after the last start.
-    return list.Count(t => list.Max() - t <= StartWindow) >= MaxStartsInWindow
-        && now - list.Max() < HoldBack;
+    var last = list.DefaultIfEmpty().Max();
+    return list.Count(t => last - t <= StartWindow) >= MaxStartsInWindow
+        && now - last < HoldBack;
   }
 
   private void Start(int session) {
