@@ -17,8 +17,7 @@ namespace DeskInfo.Updater;
 /// <summary>
 /// Fetches a product's release manifest, verifies its Ed25519 signature against the trusted keys the
 /// client was built with (looked up by kid on the same server), compares versions and stages the
-/// artifact. The key cache is shared across calls and
-/// guarded by _cacheLock.
+/// artifact. The key cache is shared across calls and guarded by _cacheLock.
 /// </summary>
 public sealed class UpdateClient
 {
