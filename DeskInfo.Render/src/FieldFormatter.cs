@@ -220,7 +220,7 @@ public static class FieldFormatter
         double gb = bytes / GiB;
         // From 100 GiB up the decimal is dropped, e.g. 250 GiB shows "250" but 7.5 GiB shows
         // "7.5".
-        return gb.ToString(bytes >= 100L * (long)GiB ? "0" : "0.0", Inv);
+        return gb.ToString(bytes >= 100 * GiB ? "0" : "0.0", Inv);
     }
 
     private static string Duration(TimeSpan t)

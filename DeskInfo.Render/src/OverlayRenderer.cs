@@ -23,7 +23,7 @@ public static class OverlayRenderer
         format.FormatFlags |= StringFormatFlags.NoWrap | StringFormatFlags.MeasureTrailingSpaces;
 
         // Measure the block with a scratch graphics context.
-        float valueX = 0f;              // width of the widest label column
+        float labelWidth = 0f;          // width of the widest label column
         float valueWidth = 0f;          // width of the widest value line
         float blockHeight = 0f;         // total height, including the inter-row gap
         var lineCount = 0;
@@ -40,7 +40,7 @@ public static class OverlayRenderer
                 var row = rows[i];
                 var (labelFont, valueFont) = fonts.For(row.Size);
                 if (row.Label.Length > 0)
-                    valueX = Math.Max(valueX, measure.MeasureString(row.Label, labelFont, PointF.Empty, format).Width);
+                    labelWidth = Math.Max(labelWidth, measure.MeasureString(row.Label, labelFont, PointF.Empty, format).Width);
                 foreach (var line in row.Lines)
                     valueWidth = Math.Max(valueWidth, measure.MeasureString(line.Text, valueFont, PointF.Empty, format).Width);
                 // Each line of a row advances by the taller of its two fonts plus the scaled line
@@ -55,8 +55,8 @@ public static class OverlayRenderer
 
         // The label gap is added only when at least one row has a label, so label-free overlays
         // start values at the left edge.
-        var rowWidth = valueX > 0 ? preset.Layout.LabelGap * scale : 0f;  // the gap between label and value
-        var block = new SizeF(valueX + rowWidth + valueWidth, blockHeight);
+        var labelGap = labelWidth > 0 ? preset.Layout.LabelGap * scale : 0f;  // the gap between label and value
+        var block = new SizeF(labelWidth + labelGap + valueWidth, blockHeight);
 
         var logoSize = Size.Empty;
         // Placement None hides the logo even when an image is supplied.
@@ -129,7 +129,7 @@ public static class OverlayRenderer
 
         // The value column starts after the widest label plus the gap, so all values share one
         // left edge.
-        DrawRows(g, preset, rows, fonts, format, padding + textPos.X, padding + textPos.Y, valueX + rowWidth, heights, scale);
+        DrawRows(g, preset, rows, fonts, format, padding + textPos.X, padding + textPos.Y, labelWidth + labelGap, heights, scale);
 
         return bitmap;
     }
