@@ -27,5 +27,5 @@ public sealed class ServiceSettings
         }
     }
 
-    public void Save(string path) => FileUtil.WriteAtomic(path, System.Text.Json.JsonSerializer.Serialize(this, PresetJson.Indented));
+    public void Save(string path) => FileUtil.WriteAtomic(path, JsonSerializer.Serialize(this, PresetJson.Indented));
 }

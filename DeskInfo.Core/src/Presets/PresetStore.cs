@@ -35,7 +35,7 @@ public sealed class PresetStore
     /// Files with this double extension get their id from the part before it, so "a.deskinfo.json"
     /// has the id "a" and not "a.deskinfo".
     /// </summary>
-    private const string PresetExtension = ".deskinfo.json";
+    private const string PresetExtension = PresetJson.FileExtension;
 
     private readonly AppPaths _paths;
     private readonly ILogger _log;
@@ -216,9 +216,9 @@ public sealed class PresetStore
     {
         var clean = PresetJson.Clone(preset);
         PresetJson.Normalize(clean);
-        // The format is always set to 1 whatever the input said, so written files carry the
-        // current format.
-        clean.Format = 1;
+        // The format is always set to the current one whatever the input said, so written files
+        // carry the current format.
+        clean.Format = Preset.CurrentFormat;
         clean.Name = clean.Name.Trim();
 
         var problems = PresetValidator.Validate(clean);

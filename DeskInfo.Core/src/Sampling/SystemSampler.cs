@@ -85,7 +85,7 @@ public sealed class SystemSampler : IDisposable  {
       OsName            = _osName,
       OsDisplayVersion  = _osVersion,
       OsBuild           = _osBuild,
-      UptimeSeconds     = (long)ticks / 1000,
+      UptimeSeconds     = ticks / 1000,
       LastBootUtc       = now - TimeSpan.FromMilliseconds(ticks),
       CpuPercent        = ReadCpu(),
       Volumes           = Safe(ReadVolumes, new List<VolumeInfo>(), "volumes"),
