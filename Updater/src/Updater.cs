@@ -101,9 +101,9 @@ internal static class Program
                         WorkingDirectory = Path.GetDirectoryName(o.AppPath) ?? Environment.CurrentDirectory
                     });
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    Console.Error.WriteLine($"Restart failed: {ex2}");
+                    Console.Error.WriteLine($"Restart failed: {ex}");
                     return 60;
                 }
             }

@@ -171,8 +171,8 @@ public class PreviewPanel : Control
                 // Background holds three space-separated byte values, "R G B". Any other form
                 // keeps the default color.
                 if (parts.Length == 3 && byte.TryParse(parts[0], out var r) &&
-                    byte.TryParse(parts[1], out var gb) && byte.TryParse(parts[2], out var b))
-                    _desktopColor = Color.FromArgb(r, gb, b);
+                    byte.TryParse(parts[1], out var g) && byte.TryParse(parts[2], out var b))
+                    _desktopColor = Color.FromArgb(r, g, b);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or OutOfMemoryException or System.Security.SecurityException)

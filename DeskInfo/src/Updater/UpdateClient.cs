@@ -528,11 +528,11 @@ public sealed class UpdateClient
         // Missing or non-numeric parts become 0. "1.2" reads as 1.2.0, "1.x.3" as 1.0.3, and extra
         // parts past the third are ignored.
         var parts = s.Split('.', StringSplitOptions.RemoveEmptyEntries);
-        int Major = parts.Length > 0 ? SafeInt(parts[0]) : 0;
-        int Minor = parts.Length > 1 ? SafeInt(parts[1]) : 0;
-        int Patch = parts.Length > 2 ? SafeInt(parts[2]) : 0;
-        
-        return new SemVer(Major, Minor, Patch, pre);
+        int major = parts.Length > 0 ? SafeInt(parts[0]) : 0;
+        int minor = parts.Length > 1 ? SafeInt(parts[1]) : 0;
+        int patch = parts.Length > 2 ? SafeInt(parts[2]) : 0;
+
+        return new SemVer(major, minor, patch, pre);
 
         static int SafeInt(string x) => int.TryParse(x, NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : 0;
     }
